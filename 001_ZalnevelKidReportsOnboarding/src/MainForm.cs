@@ -12,6 +12,7 @@ using Zalnevel.Extras.Providers;
 using Zalnevel.KidReportsOnboarding.Models;
 using Zalnevel.KidReportsOnboarding.Properties;
 using LockScreenHelper;
+using Module = Zalnevel.Extras.Enums.Module;
 
 namespace Zalnevel.KidReportsOnboarding
 {

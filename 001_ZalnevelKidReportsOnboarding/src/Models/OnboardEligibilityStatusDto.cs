@@ -1,0 +1,7 @@
+namespace Zalnevel.KidReportsOnboarding.Models
+{
+    public class OnboardEligibilityStatusDto
+    {
+        public bool Eligible { get; set; }
+    }
+}
