@@ -15,7 +15,8 @@ namespace Zalnevel.StandIns
             var scripts = new string[args.Length - 2];
             Array.Copy(args, 2, scripts, 0, scripts.Length);
             var sqlServer = new SqlServerStandIn(int.Parse(args[0]), scripts);
-            Console.WriteLine($"SQL Server stand-in on 127.0.0.1,{sqlServer.Port}");
+            var webServices = new WebServicesStandIn(int.Parse(args[1]));
+            Console.WriteLine($"SQL Server stand-in on 127.0.0.1,{sqlServer.Port}; web services stand-in at {webServices.BaseAddress}");
             Thread.Sleep(Timeout.Infinite);
         }
     }
