@@ -261,8 +261,9 @@ namespace Zalnevel.KidReportsOnboarding
                     var schoolID = (int)schoolIdCell.Value;
                     // Any school the service returned, active or not, is forced back to checked.
                     // The assignment re-enters this handler with true, which makes its sync cell
-                    // writable and checked again.
-                    if (onboardedSchools.Where(school => school.SchoolId == schoolID).Any())
+                    // writable and checked again. Mono raises CellValueChanged for an unchanged
+                    // value too, so only an unchecked cell is assigned.
+                    if (!(bool)cell.Value && onboardedSchools.Where(school => school.SchoolId == schoolID).Any())
                     {
                         cell.Value = true;
                     }
