@@ -20,9 +20,9 @@ INSERT INTO G_Schools (SchoolID, RegionID, Code, SchoolName, Director, EmailAddr
 INSERT INTO G_Schools (SchoolID, RegionID, Code, SchoolName, Director, EmailAddress, Address1, City, Region, PostalCode, AreaCode1, PhoneNumber1, SortOrder, SyncAttendance)
     VALUES (18, 2, 'ELM', 'Elm Court Early Learning', 'Sam Ortiz', 'elm@example.org', '9 Elm Ct', 'Chatham', 'IL', '62629', '217', '5550118', 3, 1);
 INSERT INTO G_Schools (SchoolID, RegionID, Code, SchoolName, Director, EmailAddress, Address1, City, Region, PostalCode, AreaCode1, PhoneNumber1, SortOrder, SyncAttendance)
-    VALUES (21, 2, 'BIR', 'Birch Lane School', 'Lou Grant', 'birch@example.org', '21 Birch Ln', 'Chatham', 'IL', '62629', '217', '5550121', 4, 0);
+    VALUES (21, 2, 'BIR', 'Birch Lane School', '', 'birch@example.org', '21 Birch Ln', 'Chatham', 'IL', '62629', '217', '5550121', 4, 0);
 
--- Cedar Park lacks Employee Data; Birch Lane has no lock row at all.
+-- Cedar Park lacks Employee Data; Birch Lane has no lock row at all, nor a director.
 INSERT INTO G_SchoolLocks (SchoolID, FDLocked, FALocked, EDLocked) VALUES (3, 1, 1, 1);
 INSERT INTO G_SchoolLocks (SchoolID, FDLocked, FALocked, EDLocked) VALUES (7, 1, 0, 1);
 INSERT INTO G_SchoolLocks (SchoolID, FDLocked, FALocked, EDLocked) VALUES (12, 1, 0, 1);
