@@ -208,21 +208,18 @@ namespace Zalnevel.StandIns
                     values.Add(ReadValue(reader));
                 }
 
+                // sp_executesql's first two values are the statement and its declarations.
+                bool executeSql = name == "sp_executesql";
                 var parameters = new Dictionary<string, object>();
-                if (name == "sp_executesql")
-                {
-                    for (int i = 2; i < names.Count; i++)
-                    {
-                        parameters[names[i]] = values[i];
-                    }
-
-                    Run((string)values[0], parameters, response);
-                    return;
-                }
-
-                for (int i = 0; i < names.Count; i++)
+                for (int i = executeSql ? 2 : 0; i < names.Count; i++)
                 {
                     parameters[names[i]] = values[i];
+                }
+
+                if (executeSql)
+                {
+                    Run((string)values[0], parameters, response);
+                    return;
                 }
 
                 Call(Regex.Replace(name, @"^(\[?dbo\]?\.)|[\[\]]", ""), parameters, response);
