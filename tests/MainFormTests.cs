@@ -84,7 +84,7 @@ namespace Zalnevel.Tests
                         "Oak Grove Preschool|Missing Director's Name|167|True||False|True",
                         "Pine Hill Academy|Missing School Email|167|True||False|True",
                     }, grid.Rows.Cast<DataGridViewRow>().Select(row => string.Join("|",
-                        row.Cells["colSchoolName"].Value, row.Cells["colStatus"].Value, row.DefaultCellStyle.BackColor.R, row.ReadOnly,
+                        row.Cells["colSchoolName"].Value, row.Cells["colStatus"].Value, row.DefaultCellStyle.BackColor.R, row.Cells["colSelected"].ReadOnly,
                         ((DateTime?)row.Cells["colSignupDate"].Value)?.ToString("yyyy-MM-dd"), row.Cells["colSyncAttendance"].Value, row.Cells["colSyncAttendance"].ReadOnly)));
                     Assert.True(Window.Get<RadioButton>(form, "optKidReportsVersionStandard").Checked);
                     Assert.False(Window.Get<RadioButton>(form, "optKidReportsVersionLite").Enabled);
@@ -94,6 +94,27 @@ namespace Zalnevel.Tests
                     Assert.Equal("Pine Hill Academy", grid.Rows[0].Cells["colSchoolName"].Value);
                     Assert.Equal(ListSortDirection.Descending, ((IBindingList)grid.DataSource).SortDirection);
                 });
+            }
+        }
+
+        [Fact]
+        public void AfterASortARedSchoolStillCannotBeTickedOrSent()
+        {
+            using (var window = new Window())
+            {
+                var session = window.Run((form, s) =>
+                {
+                    var grid = Window.Grid(form);
+                    Window.Click(grid, grid.GetCellDisplayRectangle(grid.Columns["colSchoolName"].Index, -1, false));
+                    Window.Click(form, "colSelected", "Birch Lane School");
+                    Assert.Equal(false, grid.Rows[Window.Row(form, "Birch Lane School")].Cells["colSelected"].Value);
+                    Window.Click(form, "colSelected", "Maple Street Center");
+                    Window.Get<Button>(form, "btnSubmit").PerformClick();
+                });
+
+                Assert.Equal(new[] { "This school has missing modules that must be updated prior to submission.", Confirmation, Complete }, session.Messages);
+                Assert.False(window.Records().Single(r => r.SchoolId == 21).Active);
+                Assert.False(SyncAttendance(window, 21));
             }
         }
 
@@ -163,6 +184,25 @@ namespace Zalnevel.Tests
                     window.Records().Where(r => r.SignupDate == DateTime.Today && r.Sku == "KRStandard" && r.UpdatedBy == "5" && r.Ikn == Window.Ikn)
                         .OrderBy(r => r.SchoolId).Select(r => $"{r.SchoolId} {r.Active}"));
                 Assert.True(SyncAttendance(window, 3) && SyncAttendance(window, 18) && !SyncAttendance(window, 12));
+            }
+        }
+
+        [Fact]
+        public void OneClickOnAnOnboardedSchoolsSyncCellIsSavedBySubmit()
+        {
+            using (var window = new Window())
+            {
+                window.Onboarded("KRStandard", 18);
+                var session = window.Run((form, s) =>
+                {
+                    Window.Click(form, "colSyncAttendance", "Elm Court Early Learning");
+                    Assert.True(Window.Grid(form).Columns["colSelected"].Displayed);
+                    Window.Get<Button>(form, "btnSubmit").PerformClick();
+                });
+
+                Assert.Empty(session.Messages);
+                Assert.False(session.OpenAfterActions);
+                Assert.False(SyncAttendance(window, 18));
             }
         }
 

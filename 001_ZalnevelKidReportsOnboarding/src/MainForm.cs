@@ -225,11 +225,11 @@ namespace Zalnevel.KidReportsOnboarding
             }
 
             var cell = gridOnboardedSchools[e.ColumnIndex, e.RowIndex];
-            if (cell.OwningColumn.Name == "colSelected")
+            if (cell.OwningColumn.Name == "colSelected" || cell.OwningColumn.Name == "colSyncAttendance")
             {
                 // A checkbox click stays an uncommitted edit until the cell leaves edit mode.
                 // Ending the edit here commits it at once, so CellValueChanged runs on the click
-                // itself.
+                // itself, for Onboard and for Sync Attendance alike.
                 gridOnboardedSchools.EndEdit();
             }
         }
@@ -314,7 +314,13 @@ namespace Zalnevel.KidReportsOnboarding
                         {
                             row.DefaultCellStyle.BackColor = Color.FromArgb(220, 220, 220);
                             row.DefaultCellStyle.ForeColor = Color.FromArgb(80, 80, 80);
-                            row.ReadOnly = true; // user shouldnt have to send another notification email when a school is already onboarded.
+                            // user shouldnt have to send another notification email when a school is already onboarded.
+                            // Made read-only cell by cell, so the sync cell below stays editable: Mono
+                            // lets no cell of a read-only row be edited.
+                            foreach (DataGridViewCell rowCell in row.Cells)
+                            {
+                                rowCell.ReadOnly = true;
+                            }
 
                             // User can only check or uncheck sync attendance
                             row.Cells["colSyncAttendance"].ReadOnly = false;
@@ -328,6 +334,13 @@ namespace Zalnevel.KidReportsOnboarding
                     }
                 }
             }
+        }
+
+        private void GridOnboardedSchools_Sorted(object sender, EventArgs e)
+        {
+            // A sort rebuilds the rows, and Mono raises no DataBindingComplete after it, so the
+            // row rules are applied again here.
+            GridOnboardedSchools_DataBindingComplete(sender, new DataGridViewBindingCompleteEventArgs(ListChangedType.Reset));
         }
 
         private void GridOnboardedSchools_SelectionChanged(object sender, EventArgs e)
@@ -464,7 +477,7 @@ namespace Zalnevel.KidReportsOnboarding
             // Ordered by the row type's own comparison before binding.
             sourceList.Sort();
             gridOnboardedSchools.DataSource = new SortableBindingList<OnboardedSchoolDataRow>(sourceList);
-            // colSelected keeps display position 0. Hidden columns are not reordered.
+            // colSelected keeps display position 0. The other hidden columns are not reordered.
             gridOnboardedSchools.Columns["colCurrentlyOnboarded"].DisplayIndex = 1;
             gridOnboardedSchools.Columns["colSchoolName"].DisplayIndex = 2;
             gridOnboardedSchools.Columns["colDirectorName"].DisplayIndex = 3;
@@ -472,6 +485,10 @@ namespace Zalnevel.KidReportsOnboarding
             gridOnboardedSchools.Columns["colStatus"].DisplayIndex = 5;
             gridOnboardedSchools.Columns["colSignupDate"].DisplayIndex = 6;
             gridOnboardedSchools.Columns["colSyncAttendance"].DisplayIndex = 7;
+            // Then colCurrentlyOnboarded moves last, so every hidden column follows the visible ones,
+            // whose order stays as set above. Mono counts hidden columns' widths when it scrolls a
+            // clicked cell into view, and would scroll Onboard out of view for Sync Attendance.
+            gridOnboardedSchools.Columns["colCurrentlyOnboarded"].DisplayIndex = gridOnboardedSchools.Columns.Count - 1;
         }
 
         private void SetSelectedSku(OnboardedSchoolDto[] onboardedSchools)
@@ -974,6 +991,7 @@ namespace Zalnevel.KidReportsOnboarding
             this.gridOnboardedSchools.CellValueChanged += new DataGridViewCellEventHandler(this.GridOnboardedSchools_CellValueChanged);
             this.gridOnboardedSchools.DataBindingComplete += new DataGridViewBindingCompleteEventHandler(this.GridOnboardedSchools_DataBindingComplete);
             this.gridOnboardedSchools.SelectionChanged += new EventHandler(this.GridOnboardedSchools_SelectionChanged);
+            this.gridOnboardedSchools.Sorted += new EventHandler(this.GridOnboardedSchools_Sorted);
             // 
             // colSelected
             // 
