@@ -152,17 +152,21 @@ namespace Zalnevel.Tests
         }
 
         [Fact]
-        public void ASchoolTheServiceKnowsStaysTicked()
+        public void ASchoolTheServiceHoldsAsInactiveCanBeUntickedAndIsNotSent()
         {
             using (var window = new Window())
             {
                 window.Onboarding.ExecutePost(Window.Ikn, $"/api/onboarding/save/{Window.Ikn}", new[] { new KidReportsOnboarding.Models.OnboardedSchoolDto { SchoolId = 3, Active = false, Sku = "KRLite" } });
-                window.Run((form, session) =>
+                var session = window.Run((form, s) =>
                 {
                     Window.Click(form, "colSelected", "Maple Street Center");
                     Window.Click(form, "colSelected", "Maple Street Center");
-                    Assert.Equal(true, Window.Grid(form).Rows[Window.Row(form, "Maple Street Center")].Cells["colSelected"].Value);
+                    Assert.Equal(false, Window.Grid(form).Rows[Window.Row(form, "Maple Street Center")].Cells["colSelected"].Value);
+                    Window.Get<Button>(form, "btnSubmit").PerformClick();
                 });
+
+                Assert.Empty(session.Messages);
+                Assert.False(window.Records().Single().Active);
             }
         }
 

@@ -99,6 +99,9 @@ namespace Zalnevel.Tests
             Assert.Null(Data.GetExtrasData(77, 3, "key1"));
             Assert.Equal(0, Data.GetExtrasDataId(77, 3, "key1"));
             Assert.Equal(0, Data.GetExtrasDataId(77, 3, 1));
+
+            Data.InsertExtrasData(77, 7, "key3", recordType: 3);
+            Assert.Null(Data.GetExtrasData(77, 3).Single().Data1);
         }
 
         [Fact]

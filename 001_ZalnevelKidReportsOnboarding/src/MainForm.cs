@@ -259,11 +259,12 @@ namespace Zalnevel.KidReportsOnboarding
                     //Check all cells by default if already submitted
                     var schoolIdCell = (gridOnboardedSchools["colSchoolId", e.RowIndex]);
                     var schoolID = (int)schoolIdCell.Value;
-                    // Any school the service returned, active or not, is forced back to checked.
-                    // The assignment re-enters this handler with true, which makes its sync cell
-                    // writable and checked again. Mono raises CellValueChanged for an unchanged
-                    // value too, so only an unchecked cell is assigned.
-                    if (!(bool)cell.Value && onboardedSchools.Where(school => school.SchoolId == schoolID).Any())
+                    // A school the service holds as active is forced back to checked; one it holds
+                    // as inactive can be unchecked. The assignment re-enters this handler with true,
+                    // which makes its sync cell writable and checked again. Mono raises
+                    // CellValueChanged for an unchanged value too, so only an unchecked cell is
+                    // assigned.
+                    if (!(bool)cell.Value && onboardedSchools.Where(school => school.SchoolId == schoolID && school.Active).Any())
                     {
                         cell.Value = true;
                     }

@@ -275,7 +275,8 @@ namespace Zalnevel.Extras.Providers
 
         /// <summary>
         /// Returns every row of the given record type for an extra, across all schools. Data1 is
-        /// returned lower-cased, so its casing can differ from what is stored.
+        /// returned lower-cased, so its casing can differ from what is stored, and null where none
+        /// is stored.
         /// </summary>
         public List<ExtraData> GetExtrasData(int extraId, int recordType)
         {
@@ -297,7 +298,7 @@ namespace Zalnevel.Extras.Providers
                     ExtraDataId = (int)dr["ExtraDataID"],
                     SchoolId = (int)dr["SchoolID"],
                     KeyValue = (string)dr["KeyValue"],
-                    Data1 = ((string)dr["Data1"]).ToLower()
+                    Data1 = (dr["Data1"] as string)?.ToLower()
                 });
             }
 
