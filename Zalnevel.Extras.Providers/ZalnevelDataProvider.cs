@@ -117,7 +117,7 @@ namespace Zalnevel.Extras.Providers
             {
                 // The current value has to be read before the update runs. It is passed as
                 // @originalValue together with the unchanged school and default ids.
-                string odValue = LoadDefaultOption(schoolId, description) ?? string.Empty;
+                string originalValue = LoadDefaultOption(schoolId, description) ?? string.Empty;
 
                 DatabaseAccessProvider.ExecuteScalar<string>("G_OptionsSchool_Update",
                     CommandType.StoredProcedure,
@@ -126,7 +126,7 @@ namespace Zalnevel.Extras.Providers
                     new SqlParameter("@SchoolId", schoolId),
                     new SqlParameter("@Value", value),
                     new SqlParameter("@originalSchoolId", schoolId),
-                    new SqlParameter("@originalValue", odValue),
+                    new SqlParameter("@originalValue", originalValue),
                     new SqlParameter("@originalOptionsDefaultId", optionDefaultId));
                 // The update returns the existing school option id. The insert below returns
                 // whatever the insert procedure selects.
@@ -247,11 +247,11 @@ namespace Zalnevel.Extras.Providers
     SchoolID: {5}, ZalnevelUserID: {6},
     Message: {7}{8}", eventDate, logSeverity, logType, logComponent, computer, schoolID, zalnevelUserID, eventMessage, Environment.NewLine);
 
-                System.IO.File.AppendAllText(sFilePathAndName, logEntry);
+                File.AppendAllText(sFilePathAndName, logEntry);
             }
             catch (Exception ex)
             {
-                InsertEventLogEntry(Enums.EventLogSeverity.Error, logType, logComponent, schoolID, zalnevelUserID, $"There was an error writing to the '{sFilePathAndName}' log file. Error: {ex}", computer);
+                InsertEventLogEntry(EventLogSeverity.Error, logType, logComponent, schoolID, zalnevelUserID, $"There was an error writing to the '{sFilePathAndName}' log file. Error: {ex}", computer);
             }
         }
 
@@ -545,7 +545,7 @@ namespace Zalnevel.Extras.Providers
                     {
                         Selected = false,
                         RegionID = (int)dr["RegionID"],
-                        Region = ((string)dr["RegionCode"]) + " - " + (string)dr["RegionName"],
+                        Region = (string)dr["RegionCode"] + " - " + (string)dr["RegionName"],
                         RegionSortOrder = (int)dr["RegionSortOrder"],
                         SchoolId = (int)dr["SchoolID"],
                         SchoolCode = (string)dr["SchoolCode"],
@@ -790,11 +790,11 @@ namespace Zalnevel.Extras.Providers
                 connection.Open();
                 using (SqlCommand cmd = DatabaseAccessProvider.CreateCommand(connection, sqlText, CommandType.Text, new SqlParameter("AccountHolderID", contactId)))
                 {
-                    object o = cmd.ExecuteScalar();
+                    object name = cmd.ExecuteScalar();
                     // A NULL column arrives as DBNull, whose ToString() is an empty string.
-                    if (o != null)
+                    if (name != null)
                     {
-                        return o.ToString();
+                        return name.ToString();
                     }
                 }
             }

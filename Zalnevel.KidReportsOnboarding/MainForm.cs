@@ -257,7 +257,7 @@ namespace Zalnevel.KidReportsOnboarding
                     }
 
                     //Check all cells by default if already submitted
-                    var schoolIdCell = (gridOnboardedSchools["colSchoolId", e.RowIndex]);
+                    var schoolIdCell = gridOnboardedSchools["colSchoolId", e.RowIndex];
                     var schoolID = (int)schoolIdCell.Value;
                     // A school the service holds as active is forced back to checked; one it holds
                     // as inactive can be unchecked. The assignment re-enters this handler with true,
@@ -395,7 +395,7 @@ namespace Zalnevel.KidReportsOnboarding
                 if (hasSyncAttendanceChanged)
                 {
                     // Example: ids 3, 7 and 12 give "3,7,12"; no ids give an empty string.
-                    string syncAttendanceSchoolIdList = syncAttendanceSchoolIds.Aggregate("", (str, obj) => str + obj.ToString() + ",").TrimEnd(',');
+                    string syncAttendanceSchoolIdList = syncAttendanceSchoolIds.Aggregate("", (list, schoolId) => list + schoolId.ToString() + ",").TrimEnd(',');
                     zalnevelDataProvider.UpdateSchoolsSyncAttendance(syncAttendanceSchoolIdList);
                 }
 
@@ -410,9 +410,9 @@ namespace Zalnevel.KidReportsOnboarding
                 Close();
                 return;
             }
-            catch(Exception ep)
+            catch(Exception ex)
             {
-                MessageBox.Show($"An error was encountered submitting your data: {ep.Message}");
+                MessageBox.Show($"An error was encountered submitting your data: {ex.Message}");
                 return;
             }
         }
@@ -531,7 +531,7 @@ namespace Zalnevel.KidReportsOnboarding
         /// </summary>
         private IEnumerable<OnboardedSchoolDto> GetSelectedSchools(string ikn)
         {
-            var dataSource = (gridOnboardedSchools.DataSource) as IEnumerable<OnboardedSchoolDataRow>;
+            var dataSource = gridOnboardedSchools.DataSource as IEnumerable<OnboardedSchoolDataRow>;
             if (dataSource == null)
             {
                 // With no bound list, a single default record is produced rather than an empty
@@ -561,7 +561,7 @@ namespace Zalnevel.KidReportsOnboarding
 
         private IEnumerable<int> GetSyncAttendanceSchools(string ikn)
         {
-            var dataSource = (gridOnboardedSchools.DataSource) as IEnumerable<OnboardedSchoolDataRow>;
+            var dataSource = gridOnboardedSchools.DataSource as IEnumerable<OnboardedSchoolDataRow>;
             if (dataSource == null)
             {
                 return Enumerable.Empty<int>();
@@ -666,7 +666,7 @@ namespace Zalnevel.KidReportsOnboarding
                 var dataRow = row.DataBoundItem as OnboardedSchoolDataRow;
                 if(dataRow != null)
                 {
-                    var selected = ((bool)row.Cells["colSelected"].Value);
+                    var selected = (bool)row.Cells["colSelected"].Value;
                     // Only a checked school that is not yet onboarded makes a request on its own.
                     if (dataRow.CurrentlyOnboarded == false && selected)
                     {
@@ -680,9 +680,9 @@ namespace Zalnevel.KidReportsOnboarding
 
         private bool AnyActive()
         {
-            foreach (var row in gridOnboardedSchools.Rows)
+            foreach (DataGridViewRow row in gridOnboardedSchools.Rows)
             {
-                var dataRow = ((DataGridViewRow)row).DataBoundItem as OnboardedSchoolDataRow;
+                var dataRow = row.DataBoundItem as OnboardedSchoolDataRow;
                 if (dataRow != null)
                 {
                     if(dataRow.CurrentlyOnboarded)
